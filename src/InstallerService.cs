@@ -46,7 +46,7 @@ internal sealed class InstallerService
             directory, release.SetupName, token), token);
         status.Report("Проверка установщика");
         if (release.SetupHash is not null &&
-            !await PayloadDownloader.VerifyAsync(package, release.SetupHash, cancellation: token))
+            !await PayloadDownloader.VerifyAsync(package, release.SetupHash, null, token))
         {
             File.Delete(package);
             throw new IOException("Контрольная сумма установщика не совпала.");

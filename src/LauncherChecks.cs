@@ -80,9 +80,9 @@ internal static class LauncherChecks
             Release("v1.0.0", false, false, Asset("RELEASE-NOTES.md"))) + "]";
         var stable = ReleaseCatalog.Parse(json, previews: false);
         var all = ReleaseCatalog.Parse(json, previews: true);
+        var stableVersions = string.Join(" ", stable.Select(r => r.Version));
         var versions = string.Join(" ", all.Select(r => r.Version));
-        expect(string.Join(" ", stable.Select(r => r.Version)) == "1.10.0 1.2.3",
-            "без предварительных выпусков: " + string.Join(" ", stable.Select(r => r.Version)));
+        expect(stableVersions == "1.10.0 1.2.3", "без предварительных выпусков: " + stableVersions);
         expect(versions == "2.0.0 1.10.0 1.2.3", "с предварительными выпусками: " + versions);
         expect(all.FirstOrDefault()?.Preview == true, "выпуск 2.0.0 не отмечен как предварительный");
         var assets = all.FirstOrDefault(r => r.Version == new Version(1, 2, 3))?.Assets.Select(a => a.Name);

@@ -89,7 +89,7 @@ internal sealed class MainWindow : Window
 
         _action.Click += async (_, _) =>
         {
-            if (_offered is not null && Offered) await InstallAsync(_offered);
+            if (_offered is not null && Newer(_store.InstalledVersion)) await InstallAsync(_offered);
             else _store.Launch();
         };
         // The partial download stays on cancel, so a retry resumes it.
@@ -118,8 +118,8 @@ internal sealed class MainWindow : Window
     /// True when the offered release should be installed: nothing is installed yet, or the offered
     /// version is above the installed one.
     /// </summary>
-    private bool Offered => _offered is not null &&
-        (_store.InstalledVersion is not { } installed || _offered.Version > installed);
+    private bool Newer(Version? installed) => _offered is not null &&
+        (installed is null || _offered.Version > installed);
 
     public void ShowSettings(bool show)
     {
@@ -143,11 +143,12 @@ internal sealed class MainWindow : Window
         try
         {
             var releases = await _catalog.ReadAsync(_store.IncludePreviews, token);
-            _offered = _store.InstalledVersion is null
+            var installed = _store.InstalledVersion;
+            _offered = installed is null
                 ? releases.FirstOrDefault(r => r.HasFullPackage)
                 : releases.FirstOrDefault();
             _status.Text = _offered is null ? "Подходящих выпусков пока нет."
-                : Offered ? "Доступна версия " + _offered.Version.ToString(3) + "."
+                : Newer(installed) ? "Доступна версия " + _offered.Version.ToString(3) + "."
                 : "Установлена последняя версия.";
         }
         catch (Exception ex)
@@ -212,7 +213,7 @@ internal sealed class MainWindow : Window
         _release.Text = _offered is null ? ""
             : "Версия " + _offered.Version.ToString(3) + (_offered.Preview ? " (предварительная)" : "");
         _notes.Text = _offered?.Notes ?? "";
-        _action.Content = installed is null ? "Установить" : Offered ? "Обновить" : "Запустить";
+        _action.Content = installed is null ? "Установить" : Newer(installed) ? "Обновить" : "Запустить";
         _action.IsEnabled = _operation is null && (installed is not null || _offered is not null);
         _settings.IsEnabled = _operation is null;
         _cancel.Visibility = _operation is null ? Visibility.Collapsed : Visibility.Visible;

@@ -66,16 +66,17 @@ internal sealed class GitHubReleases : HttpMessageHandler
         }
         else if (request.Method == HttpMethod.Get && _files.TryGetValue(url, out var bytes))
         {
-            Downloads.Add(url + " " + request.Headers.Range);
-            var from = request.Headers.Range?.Ranges.First().From ?? 0;
+            var range = request.Headers.Range;
+            Downloads.Add(url + " " + range);
+            var from = range?.Ranges.First().From ?? 0;
             if (from >= bytes.Length)
             {
                 response.StatusCode = HttpStatusCode.RequestedRangeNotSatisfiable;
                 return Task.FromResult(response);
             }
-            response.StatusCode = request.Headers.Range is null ? HttpStatusCode.OK : HttpStatusCode.PartialContent;
+            response.StatusCode = range is null ? HttpStatusCode.OK : HttpStatusCode.PartialContent;
             response.Content = new ByteArrayContent(bytes, (int)from, bytes.Length - (int)from);
-            if (request.Headers.Range is not null)
+            if (range is not null)
                 response.Content.Headers.ContentRange = new ContentRangeHeaderValue(from, bytes.Length - 1, bytes.Length);
         }
         return Task.FromResult(response);

@@ -20,8 +20,7 @@ public sealed class DownloadingTests : TestFolder
     private async Task<ReleaseAsset> AssetAsync()
     {
         _service.Add("v1.2.3", false, ("Jarvis-Assistant-1.2.3-Setup-win-x64.exe", _bytes));
-        using var catalog = new ReleaseCatalog(new HttpClient(_service, disposeHandler: false));
-        return (await catalog.ReadAsync(false, default)).Single().Setup!;
+        return (await OnlyReleaseAsync(_service)).Setup!;
     }
 
     private async Task<string> DownloadAsync(ReleaseAsset asset)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -21,8 +20,7 @@ public sealed class InstallingTests : TestFolder
         var setup = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jarvis-setup"));
         var service = new GitHubReleases();
         service.Add("v1.2.3", false, ("Jarvis-Assistant-1.2.3-Setup-win-x64.exe", Encoding.UTF8.GetBytes(setup)));
-        using var catalog = new ReleaseCatalog(new HttpClient(service));
-        var release = (await catalog.ReadAsync(false, default)).Single();
+        var release = await OnlyReleaseAsync(service);
         var cache = Path.Combine(InstallationStore.CacheDirectory, "1.2.3");
         WriteProgram(Path.Combine(cache, release.SetupName), setup);
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Jarvis.Launcher.Stubs;
 using Xunit;
@@ -26,9 +25,7 @@ public sealed class PreparingTests : TestFolder
         var service = new GitHubReleases();
         service.Add("v1.2.3", false, Directory.GetFiles(Cache)
             .Select(path => (Path.GetFileName(path), File.ReadAllBytes(path))).ToArray());
-        using var catalog = new ReleaseCatalog(new HttpClient(service));
-        var release = (await catalog.ReadAsync(false, default)).Single();
-        return await new InstallerService().PrepareAsync(release, false, Cache, _progress,
+        return await new InstallerService().PrepareAsync(await OnlyReleaseAsync(service), false, Cache, _progress,
             new Reports<string>(), default);
     }
 

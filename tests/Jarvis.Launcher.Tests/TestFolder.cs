@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Jarvis.Launcher.Stubs;
 using Xunit;
 
 // The tests point the process-wide LocalApplicationData at their own folders, so they run one at
@@ -33,6 +37,15 @@ public abstract class TestFolder : IDisposable
         File.WriteAllText(path, text);
         using var chmod = Process.Start("chmod", "+x \"" + path + "\"")!;
         chmod.WaitForExit();
+    }
+
+    /// <summary>
+    /// Reads the one release registered in the stand-in through ReleaseCatalog, as the window does.
+    /// </summary>
+    internal static async Task<ReleaseInfo> OnlyReleaseAsync(GitHubReleases service)
+    {
+        using var catalog = new ReleaseCatalog(new HttpClient(service, disposeHandler: false));
+        return (await catalog.ReadAsync(false, default)).Single();
     }
 
     public void Dispose()

@@ -1,15 +1,10 @@
 using System;
 using System.Linq;
-using System.Net.Http;
 using System.IO;
-using System.IO.Compression;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
-using System.Web.Script.Serialization;
-using System.Security.Cryptography;
 using System.Threading;
 using MessageBox = System.Windows.MessageBox;
 
@@ -42,7 +37,7 @@ internal static class Program
         // argument without taking the single-instance mutex.
         if (args.Length == 2 && (args[0] == "--render" || args[0] == "--render-settings"))
         {
-            var render = new Application();
+            new Application();
             var window = new MainWindow(preview: true);
             window.ShowSettings(args[0] == "--render-settings");
             var content = (FrameworkElement)window.Content;

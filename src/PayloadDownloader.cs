@@ -94,8 +94,8 @@ internal sealed class PayloadDownloader : IDisposable
             FileAccess.Write, FileShare.None, 131072, true))
         {
             var buffer = new byte[131072];
-            long done = offset, recentBytes = 0, lastReportMs = 0;
-            var speed = System.Diagnostics.Stopwatch.StartNew();
+            long done = offset, receivedBytes = 0, lastReportMs = 0;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             while (true)
             {
                 // Only the caller's token is checked here; the watchdog is checked through the
@@ -113,17 +113,17 @@ internal sealed class PayloadDownloader : IDisposable
                 if (done + read > asset.Size) throw new IOException("Сервер прислал файл большего размера.");
                 await output.WriteAsync(buffer, 0, read, token);
                 done += read;
-                recentBytes += read;
+                receivedBytes += read;
                 // Report at most every 150 ms, and always once the file is complete.
-                if (speed.ElapsedMilliseconds - lastReportMs >= 150 || done == asset.Size)
+                if (clock.ElapsedMilliseconds - lastReportMs >= 150 || done == asset.Size)
                 {
                     progress.Report(new TransferProgress
                     {
                         Bytes = done,
                         Total = asset.Size,
-                        BytesPerSecond = recentBytes / Math.Max(0.01, speed.Elapsed.TotalSeconds)
+                        BytesPerSecond = receivedBytes / Math.Max(0.01, clock.Elapsed.TotalSeconds)
                     });
-                    lastReportMs = speed.ElapsedMilliseconds;
+                    lastReportMs = clock.ElapsedMilliseconds;
                 }
             }
             // A short stream keeps the partial on disk so the next attempt resumes with a Range

@@ -20,7 +20,7 @@ internal sealed class InstallationStore
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "JarvisAssistantLauncher");
     public static string CacheDirectory => Path.Combine(LauncherDirectory, "Downloads");
-    private static string SettingsFile => Path.Combine(LauncherDirectory, "install-path.txt");
+    private static string InstallPathFile => Path.Combine(LauncherDirectory, "install-path.txt");
     private static string PreviewFile => Path.Combine(LauncherDirectory, "include-previews.txt");
     public string DirectoryPath { get; private set; } = DefaultDirectory;
 
@@ -74,13 +74,13 @@ internal sealed class InstallationStore
             {
                 return null;
             }
-            var version = Path.Combine(DirectoryPath, "jarvis.installed");
+            var versionFile = Path.Combine(DirectoryPath, "jarvis.installed");
             try
             {
                 // The version file wins over the executable's product version; build metadata
                 // after '+' is dropped before parsing.
-                if (File.Exists(version) &&
-                    Version.TryParse(File.ReadAllText(version).Trim('\uFEFF', ' ', '\r', '\n'), out var exact))
+                if (File.Exists(versionFile) &&
+                    Version.TryParse(File.ReadAllText(versionFile).Trim('\uFEFF', ' ', '\r', '\n'), out var exact))
                 {
                     return exact;
                 }
@@ -104,9 +104,9 @@ internal sealed class InstallationStore
         {
             // A saved folder takes priority over the installer's uninstall registry entry, and the
             // entry is used only when the executable exists there.
-            if (File.Exists(SettingsFile))
+            if (File.Exists(InstallPathFile))
             {
-                SetDirectory(File.ReadAllText(SettingsFile), false);
+                SetDirectory(File.ReadAllText(InstallPathFile), false);
             }
             else
             {
@@ -142,15 +142,15 @@ internal sealed class InstallationStore
         if (save)
         {
             Directory.CreateDirectory(LauncherDirectory);
-            var temporary = SettingsFile + ".tmp";
+            var temporary = InstallPathFile + ".tmp";
             File.WriteAllText(temporary, full, Encoding.UTF8);
-            if (File.Exists(SettingsFile))
+            if (File.Exists(InstallPathFile))
             {
-                File.Replace(temporary, SettingsFile, null);
+                File.Replace(temporary, InstallPathFile, null);
             }
             else
             {
-                File.Move(temporary, SettingsFile);
+                File.Move(temporary, InstallPathFile);
             }
         }
         DirectoryPath = full;

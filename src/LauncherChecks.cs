@@ -11,7 +11,8 @@ namespace Jarvis.Launcher;
 /// </summary>
 internal static class LauncherChecks
 {
-    private const string Hex = "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad";
+    // The SHA-256 digest of "abc", the file that the digests check writes.
+    private const string AbcDigest = "ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad";
     private const string Download = "https://github.com/RalbeBex/Jarvis-Assistant/releases/download/";
 
     private static readonly (string Name, Action<Action<bool, string>> Check)[] Checks =
@@ -56,7 +57,7 @@ internal static class LauncherChecks
     }
 
     private static string Asset(string name, string state = "uploaded", long size = 10,
-        string url = Download + "v/", string digest = "sha256:" + Hex) =>
+        string url = Download + "v/", string digest = "sha256:" + AbcDigest) =>
         $"{{\"name\":\"{name}\",\"state\":\"{state}\",\"size\":{size},"
         + $"\"browser_download_url\":\"{(url.EndsWith("/") ? url + name : url)}\",\"digest\":\"{digest}\"}}";
 
@@ -71,7 +72,7 @@ internal static class LauncherChecks
                 Asset("state", state: "starter"), Asset("empty", size: 0),
                 Asset("huge", size: 6L * 1024 * 1024 * 1024 + 1), Asset(".hidden"),
                 Asset("n" + new string('a', 161)), Asset("plain", url: "http://github.com/RalbeBex/Jarvis-Assistant/releases/download/v/plain"),
-                Asset("sha1", digest: "sha1:" + Hex), Asset("short", digest: "sha256:" + Hex.Substring(1))),
+                Asset("sha1", digest: "sha1:" + AbcDigest), Asset("short", digest: "sha256:" + AbcDigest.Substring(1))),
             Release("1.2", false, false, Asset("Jarvis-Assistant-1.2-Setup-win-x64.exe")),
             Release("1.2.4-rc", false, false, Asset("Jarvis-Assistant-1.2.4-Setup-win-x64.exe")),
             Release("v3.0.0", true, false, Asset("Jarvis-Assistant-3.0.0-Setup-win-x64.exe")),
@@ -112,7 +113,7 @@ internal static class LauncherChecks
         Version = Version.Parse(version),
         Assets = numbers.Select(n => new ReleaseAsset
         {
-            Name = $"Jarvis-Assistant-{version}-win-x64.part{n}.rar", Hash = Hex
+            Name = $"Jarvis-Assistant-{version}-win-x64.part{n}.rar", Hash = AbcDigest
         }).ToList()
     };
 
@@ -132,8 +133,8 @@ internal static class LauncherChecks
         expect(fixedHash.SetupHash == "6bd96ce854804dcefba3f95bab7cf1d7eefa140d6cfe3658186252179ef49c15",
             "сумма установщика 0.9.6: " + fixedHash.SetupHash);
         var setup = new ReleaseInfo { Version = new Version(1, 0, 0) };
-        setup.Assets.Add(new ReleaseAsset { Name = setup.SetupName, Hash = Hex });
-        expect(setup.SetupHash == Hex && ordered.SetupHash is null, "сумма установщика не из его файла");
+        setup.Assets.Add(new ReleaseAsset { Name = setup.SetupName, Hash = AbcDigest });
+        expect(setup.SetupHash == AbcDigest && ordered.SetupHash is null, "сумма установщика не из его файла");
     }
 
     private static void Folders(Action<bool, string> expect)
@@ -167,10 +168,10 @@ internal static class LauncherChecks
         {
             bool Verify(string hash, long? size) =>
                 PayloadDownloader.VerifyAsync(file, hash, size, default).GetAwaiter().GetResult();
-            expect(Verify(Hex, 3), "не совпала сумма в нижнем регистре");
-            expect(Verify(Hex.ToUpperInvariant(), null), "не совпала сумма в верхнем регистре");
-            expect(!Verify(Hex, 4), "принят файл неверного размера");
-            expect(!Verify(Hex.Replace('a', 'b'), 3), "принята неверная сумма");
+            expect(Verify(AbcDigest, 3), "не совпала сумма в нижнем регистре");
+            expect(Verify(AbcDigest.ToUpperInvariant(), null), "не совпала сумма в верхнем регистре");
+            expect(!Verify(AbcDigest, 4), "принят файл неверного размера");
+            expect(!Verify(AbcDigest.Replace('a', 'b'), 3), "принята неверная сумма");
         }
         finally
         {
